@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace Pull.Classes
 {
-    class UACShield
+    public class UACShield
     {
         #region NativeMethods
         private class NativeMethods
