@@ -205,6 +205,7 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
 
             // The length of an existing partial file is used as the resume offset. For example, a
             // 3000-byte partial file leads to a request for bytes from 3000 onward.
+            this.Info.File.Refresh();
             long resumeby = this.Info.File.Exists ? this.Info.File.Length : 0;
             FileStream fileStream = null;
             Stream stream = null;
@@ -348,6 +349,7 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                     else
                     {
                         fileStream = new FileStream(this.Info.File.FullName, FileMode.Create, FileAccess.Write, FileShare.None);
+                        this.Info.File.Refresh();
                         if (this.DownloadRules.HideFileDuringDownload)
                         {
                             this.Info.File.Attributes = FileAttributes.Hidden;
