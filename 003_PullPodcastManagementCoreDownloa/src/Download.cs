@@ -98,6 +98,7 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
         /// <param name="ifModifiedSince">If modified since.</param>
         /// <returns>HttpWebResponse for the request.</returns>
         /// <exception cref="DownloadException">A web exception was encountered during the operation.</exception>
+        /// <exception cref="WebException">The server answered with an error other than 304 Not Modified.</exception>
         internal HttpWebResponse GetHeader(long? rangeStart = null, string method = null, DateTime? ifModifiedSince = null)
         {
             var webRequest = (HttpWebRequest)HttpWebRequest.Create(this.Info.Uri);
@@ -141,15 +142,18 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
             }
             catch (WebException ex)
             {
-                // Error statuses such as 304 or 416 come back as a WebException with a response;
-                // returning that response lets callers inspect the status instead of catching.
+                // A 304 Not Modified comes back as a WebException with a response; returning that
+                // response lets the caller inspect the status. Other error statuses, such as 404
+                // or 416, go on as the WebException, which BeginDownload retries.
                 if (ex.Response != null)
                 {
                     var httpWebResponse = ex.Response as HttpWebResponse;
-                    if (httpWebResponse != null)
+                    if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.NotModified)
                     {
                         return httpWebResponse;
                     }
+
+                    throw;
                 }
 
                 // Only failures with no HTTP response, such as DNS or connection errors, get here.
@@ -243,9 +247,9 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
 
                         this.Results.ResponseUri = webResponse.ResponseUri;
                         this.Results.LastModified = webResponse.LastModified;
-                        // The HEAD request carries no range, so this adds the full length to the
-                        // partial size. For example, a 1000-byte file with 400 on disk gives 1400.
-                        this.Results.ExpectedFileSize = webResponse.ContentLength + resumeby;
+                        // The HEAD request carries no range, so its length is already the whole
+                        // file, whatever part of it is on disk.
+                        this.Results.ExpectedFileSize = webResponse.ContentLength;
 
                         if (webResponse.Headers["ETag"] != null)
                         {
