@@ -94,7 +94,9 @@ namespace Pull.Tests {
         [Fact]
         public void PauseUnpauseAndCancelARunningDownload() {
             this.server.Serve("slow.bin", 3000000);
-            var manager = new DownloadManager(rules: new DownloadRules { Speed = 1000000 });
+            // The server, not a Speed rule, slows this download: on loopback the first read takes
+            // microseconds, so the rule's measured speed overshoots and it sleeps for minutes.
+            var manager = new DownloadManager();
             var download = manager.CreateDownload(this.server.Url("slow.bin"), this.server.NewFile("slow.bin"));
             download.OnDownloadComplete += (d, results) => { };
             var path = download.Info.File.FullName;

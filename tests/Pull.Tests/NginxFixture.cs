@@ -9,6 +9,7 @@ using Xunit;
 namespace Pull.Tests {
     /// <summary>
     /// Debian's nginx on 127.0.0.1 with a config, root, pid and logs in a temp folder of its own.
+    /// Names that begin with "slow" are sent at 100 kB a second.
     /// </summary>
     public sealed class NginxFixture : IDisposable {
         readonly string folder = Path.Combine(Path.GetTempPath(), "pull-nginx-" + Guid.NewGuid().ToString("N"));
@@ -24,7 +25,8 @@ namespace Pull.Tests {
             File.WriteAllText(Path.Combine(this.folder, "nginx.conf"), string.Format(
                 "pid {0}/nginx.pid;\nerror_log {0}/error.log;\nevents {{}}\nhttp {{\n" +
                 "    access_log {0}/access.log;\n" +
-                "    server {{ listen 127.0.0.1:{1}; root {0}/www; }}\n}}\n", this.folder, this.port));
+                "    server {{\n        listen 127.0.0.1:{1};\n        root {0}/www;\n" +
+                "        location /slow {{ limit_rate 100k; }}\n    }}\n}}\n", this.folder, this.port));
             this.Nginx();
             for(var i = 0; i < 100 && !File.Exists(Path.Combine(this.folder, "nginx.pid")); i++) {
                 Thread.Sleep(50);
