@@ -86,6 +86,26 @@ namespace Pull.Tests {
         }
 
         [Fact]
+        public void ADownloadCancelledBeforeItStartsKeepsNoSlot() {
+            this.server.Serve("next.bin", 5000);
+            var manager = new DownloadManager(1);
+            var cancelled = manager.CreateDownload(this.server.Url("next.bin"), this.server.NewFile("next.bin"));
+            var next = manager.CreateDownload(this.server.Url("next.bin"), this.server.NewFile("next.bin"));
+            cancelled.OnEarlyCancel += task => { };
+            cancelled.OnDownloadComplete += (d, results) => { };
+            next.OnDownloadComplete += (d, results) => { };
+
+            manager.CanAcceptNewDownloads = false;
+            manager.AddDownload(cancelled);
+            manager.AddDownload(next);
+            cancelled.Cancel();
+            manager.CanAcceptNewDownloads = true;
+
+            Finish(next);
+            Assert.Equal(DownloadStage.CompletedDownloading, next.Results.Stage);
+        }
+
+        [Fact]
         public void DownloadSizeIsTheServersLength() {
             this.server.Serve("sized.bin", 4321);
             Assert.Equal(4321, new DownloadManager().DownloadSize(new Uri(this.server.Url("sized.bin"))));
