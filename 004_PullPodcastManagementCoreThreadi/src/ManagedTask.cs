@@ -55,7 +55,7 @@ namespace Pull.PodcastManagement.Core.Threading
 		/// Assists in waiting for the task to be ready before calling IsCompleted
 		/// to test the task's execution status.
 		/// </summary>
-		private readonly AutoResetEvent readyToGoWaitHandle = new AutoResetEvent(false);
+		private readonly ManualResetEvent readyToGoWaitHandle = new ManualResetEvent(false);
 
 		/// <summary>
 		/// Represents a function to be executed.
@@ -214,9 +214,9 @@ namespace Pull.PodcastManagement.Core.Threading
 		/// <param name="millisecondsTimeout"></param>
 		public void Wait(int millisecondsTimeout = -1)
 		{
-			// Blocks until Start or Cancel signals. The event auto-resets, so each signal releases
-			// only one waiter; a second call blocks until the handle is set again.
-			readyToGoWaitHandle.WaitOne();
+			// Blocks until Start or Cancel signals, or the timeout ends. The event stays set, so
+			// every later call and waiter is released too.
+			readyToGoWaitHandle.WaitOne(millisecondsTimeout);
 			if (Task != null)
 				Task.Wait(millisecondsTimeout);
 		}

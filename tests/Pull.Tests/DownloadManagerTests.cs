@@ -78,8 +78,10 @@ namespace Pull.Tests {
             Assert.Equal(new[] { download }, manager.QueuedDownloads);
             Assert.Empty(manager.Downloads);
             Assert.Equal(ManagedTaskState.Pending, download.TaskState);
+            Assert.True(Task.Run(() => download.Wait(100)).Wait(TimeSpan.FromSeconds(5)), "Wait ignored its timeout");
 
             manager.CanAcceptNewDownloads = true;
+            Finish(download);
             Finish(download);
             Assert.Empty(manager.QueuedDownloads);
             Assert.Equal(DownloadStage.CompletedDownloading, download.Results.Stage);
