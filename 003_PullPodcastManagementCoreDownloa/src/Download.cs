@@ -109,9 +109,10 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
 
             webRequest.Proxy = this.Info.Proxy;
             webRequest.UserAgent = this.Info.Agent;
-            // Grouping connections by user agent, together with sharing authenticated connections,
-            // lets requests with the same agent reuse one authenticated connection.
-            webRequest.ConnectionGroupName = this.Info.Agent;
+            // Grouping connections by credentials and user agent, together with sharing
+            // authenticated connections, lets requests with the same credentials and agent reuse
+            // one authenticated connection, and keeps other credentials off it.
+            webRequest.ConnectionGroupName = this.Info.Credentials.GetHashCode() + "|" + this.Info.Agent;
             webRequest.UnsafeAuthenticatedConnectionSharing = true;
             webRequest.Credentials = this.Info.Credentials;
             // Bypasses the local HTTP cache so size, ETag and Last-Modified always come from the
@@ -178,14 +179,14 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                 throw new PropertyIncorrectlyConfiguredException("No OnDownloadComplete Event");
             }
 
-            // Even after reporting cancellation, execution carries on into the download; the read
-            // loop's cancel check is what stops the transfer.
+            // A cancel that comes before the download begins, as during a retry, ends it here.
             if (this.CancelRequested)
             {
                 this.Results.Ended = DateTime.Now;
                 this.Results.Reason = "Canceled";
                 this.Results.Stage = DownloadStage.Cancelled;
                 this.OnDownloadComplete(this, this.Results);
+                return true;
             }
 
             if (this.OnStart != null)
@@ -302,10 +303,9 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                             {
                                 var cachedDate = this.DownloadCacheValues.LastModified.Value;
                                 var diffSeconds = cachedDate.Subtract(this.Results.LastModified);
-                                // This skips only when the cached date is more than a minute after
-                                // the server's date. Equal or older cached dates fall through and
-                                // download again.
-                                if (diffSeconds.TotalMinutes > 1)
+                                // This skips when the cached date is equal to or after the server's
+                                // date. Older cached dates fall through and download again.
+                                if (diffSeconds.TotalMinutes >= 0)
                                 {
                                     this.Results.Ended = DateTime.Now;
                                     this.Results.Speed = 0;
@@ -363,10 +363,11 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                     int bytesSize = 0;
                     var downBuffer = 2048;
                     // Read size is a tenth of Speed while Speed is below 20480, so roughly ten
-                    // reads per second. For example, Speed 500 gives a 50-byte buffer.
+                    // reads per second, and at least one byte. For example, Speed 500 gives a
+                    // 50-byte buffer.
                     if (this.DownloadRules.Speed > 0 && this.DownloadRules.Speed < 20480)
                     {
-                        downBuffer = Convert.ToInt32(this.DownloadRules.Speed / 10);
+                        downBuffer = Math.Max(1, Convert.ToInt32(this.DownloadRules.Speed / 10));
                     }
 
                     var downBuffers = new byte[downBuffer];
@@ -590,6 +591,12 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
         /// <param name="status">The status.</param>
         private void SetSuccess(DownloadStatus status = null)
         {
+            // A retry that ended in a cancel keeps its Cancelled stage.
+            if (this.Results.Stage == DownloadStage.Cancelled)
+            {
+                return;
+            }
+
             this.Results.Stage = DownloadStage.CompletedDownloading;
             // Results without a status, as on the retry paths, report a speed of zero.
             this.Results.Speed = status == null ? 0 : status.TotalSpeed;

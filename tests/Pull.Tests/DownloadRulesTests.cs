@@ -14,6 +14,7 @@ namespace Pull.Tests {
         readonly NginxFixture server;
         readonly List<RetryCause> retries = new List<RetryCause>();
         int completions;
+        bool cancelOnRetry;
 
         public DownloadRulesTests(NginxFixture server) {
             this.server = server;
@@ -24,7 +25,12 @@ namespace Pull.Tests {
             var manager = new DownloadManager(rules: rules);
             var download = manager.CreateDownload(this.server.Url(name), path, cacheValues);
             download.OnDownloadComplete += (d, results) => this.completions++;
-            download.OnRetryOccurred += (cause, attempt, d) => this.retries.Add(cause);
+            download.OnRetryOccurred += (cause, attempt, d) => {
+                this.retries.Add(cause);
+                if(this.cancelOnRetry) {
+                    d.Cancel();
+                }
+            };
             manager.AddDownload(download);
             DownloadManagerTests.Finish(download);
             return download;
@@ -69,6 +75,13 @@ namespace Pull.Tests {
             Assert.Equal(DownloadStage.CompletedDownloading, download.Results.Stage);
             Assert.Equal(new[] { RetryCause.ServerDoesNotSupportResume }, this.retries.ToArray());
             Assert.Equal(bytes, File.ReadAllBytes(path));
+
+            // A cancel during the retry ends the download: no new file, and it stays Cancelled.
+            File.WriteAllBytes(path, new byte[5000]);
+            this.cancelOnRetry = true;
+            download = this.Run("shorter.bin", path);
+            Assert.Equal(DownloadStage.Cancelled, download.Results.Stage);
+            Assert.False(File.Exists(path));
         }
 
         [Fact]
