@@ -58,12 +58,12 @@ namespace Pull.Classes
 
         private void cleanupEvent(object sender, ElapsedEventArgs e)
         {
-            // Materialised once, so every removal uses the same expired set.
+            // Materialised once, so every removal uses the same expired set. Each pair is removed
+            // only while its timestamp is unchanged, so an item refreshed meanwhile stays.
             var list = OldItems().ToList();
             list.ForEach(item=>
                              {
-                                 DateTime notNeeded;
-                                 items.TryRemove(item.Key, out notNeeded);
+                                 ((ICollection<KeyValuePair<T, DateTime>>)items).Remove(item);
                              });
         }
 
@@ -101,7 +101,12 @@ namespace Pull.Classes
             if (disposed) return;
             if (disposing)
             {
-                if (applicationFinished != null) applicationFinished.Dispose();
+                if (applicationFinished != null)
+                {
+                    // Releases the task that keeps the cleanup timer alive, so the timer stops.
+                    applicationFinished.Set();
+                    applicationFinished.Dispose();
+                }
             }
             disposed = true;
         }
