@@ -302,10 +302,10 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                             if (this.DownloadCacheValues.LastModified.HasValue)
                             {
                                 var cachedDate = this.DownloadCacheValues.LastModified.Value;
-                                var diffSeconds = cachedDate.Subtract(this.Results.LastModified);
+                                var difference = cachedDate.Subtract(this.Results.LastModified);
                                 // This skips when the cached date is equal to or after the server's
                                 // date. Older cached dates fall through and download again.
-                                if (diffSeconds.TotalMinutes >= 0)
+                                if (difference.TotalMinutes >= 0)
                                 {
                                     this.Results.Ended = DateTime.Now;
                                     this.Results.Speed = 0;
@@ -343,9 +343,8 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                         // not hiding clears ReadOnly so the append can open the file.
                         this.Info.File.Attributes =
                             !this.DownloadRules.HideFileDuringDownload
-                            ? (this.Info.File.Attributes =
-                                this.Info.File.Attributes & ~FileAttributes.ReadOnly)
-                            : (FileAttributes.Hidden);
+                            ? this.Info.File.Attributes & ~FileAttributes.ReadOnly
+                            : FileAttributes.Hidden;
                         // FileShare.None keeps other processes from opening the file while it is
                         // being written.
                         fileStream = new FileStream(this.Info.File.FullName, FileMode.Append, FileAccess.Write, FileShare.None);
@@ -360,17 +359,17 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                         }
                     }
 
-                    int bytesSize = 0;
-                    var downBuffer = 2048;
+                    int bytesRead = 0;
+                    var bufferSize = 2048;
                     // Read size is a tenth of Speed while Speed is below 20480, so roughly ten
                     // reads per second, and at least one byte. For example, Speed 500 gives a
                     // 50-byte buffer.
                     if (this.DownloadRules.Speed > 0 && this.DownloadRules.Speed < 20480)
                     {
-                        downBuffer = Math.Max(1, Convert.ToInt32(this.DownloadRules.Speed / 10));
+                        bufferSize = Math.Max(1, Convert.ToInt32(this.DownloadRules.Speed / 10));
                     }
 
-                    var downBuffers = new byte[downBuffer];
+                    var buffer = new byte[bufferSize];
                     this.Results.Stage = DownloadStage.StartingDownload;
                     //read in bytes
                     stream = webResponse.GetResponseStream();
@@ -381,9 +380,9 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                         // based on chunk size; in the while loop, we will...
                         // 1. Read a chunk(thereby causing a delay)
                         // 2. Write the file to disk(thereby causing a second delay)
-                        while (!this.CancelRequested && (bytesSize = stream.Read(downBuffers, 0, downBuffer)) > 0)
+                        while (!this.CancelRequested && (bytesRead = stream.Read(buffer, 0, bufferSize)) > 0)
                         {
-                            status.Update(bytesSize);
+                            status.Update(bytesRead);
                             if (this.OnProgessChanged != null)
                             {
                                 this.OnProgessChanged(this, status);
@@ -394,7 +393,7 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                             this.Paused();
                             this.Results.Stage = DownloadStage.Downloading;
 
-                            fileStream.Write(downBuffers, 0, bytesSize);
+                            fileStream.Write(buffer, 0, bytesRead);
 
                             if (this.DownloadRules.Speed > 0)
                             {
@@ -405,20 +404,20 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
                                 // rate limiting is accounted for...
                                 // 1. if we are going faster, based on written time and downloaded time
                                 // 2. sleep off that time
-                                var content = status.AveragedSpeed;
-                                if (content > this.DownloadRules.Speed)
+                                var averagedSpeed = status.AveragedSpeed;
+                                if (averagedSpeed > this.DownloadRules.Speed)
                                 {
                                     // This sleeps in proportion to the overshoot. For example, an
                                     // average of 150 against a limit of 100 gives 0.5 × 1000 = 500
                                     // ms.
-                                    var sec = content - this.DownloadRules.Speed;
-                                    var x = sec / this.DownloadRules.Speed;
-                                    var z = x * 1000;
+                                    var overshoot = averagedSpeed - this.DownloadRules.Speed;
+                                    var overshootRatio = overshoot / this.DownloadRules.Speed;
+                                    var sleepMilliseconds = overshootRatio * 1000;
                                     // Overshoots that would need 60 ms or less are ignored, to
                                     // avoid many tiny sleeps.
-                                    if (z > 60)
+                                    if (sleepMilliseconds > 60)
                                     {
-                                        Thread.Sleep((int)z);
+                                        Thread.Sleep((int)sleepMilliseconds);
                                     }
                                 }
                             }
@@ -613,15 +612,15 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
         /// Signatures of the download results handler.
         /// </summary>
         /// <param name="download">Download object associated with the operation.</param>
-        /// <param name="task">Results associated with the operation.</param>
-        public delegate void DownloadResultsHandler(Download download, DownloadResults task);
+        /// <param name="results">Results associated with the operation.</param>
+        public delegate void DownloadResultsHandler(Download download, DownloadResults results);
 
         /// <summary>
         /// Signature of the progress changed handler.
         /// </summary>
         /// <param name="download">Download object associated with the operation.</param>
-        /// <param name="task">Status associated with the operation.</param>
-        public delegate void DownloadProgressChangedHandler(Download download, DownloadStatus task);
+        /// <param name="status">Status associated with the operation.</param>
+        public delegate void DownloadProgressChangedHandler(Download download, DownloadStatus status);
 
         /// <summary>
         /// Signature of the retry occured handler.
