@@ -148,8 +148,7 @@ namespace Pull.PodcastManagement.Core.Downloads.Managed
             // Per-call credentials override the manager's; the proxy and user agent always come
             // from the manager.
             var info = new DownloadInfo(uri, file, credentials ?? this.Credentials, this.Proxy, this.UserAgent);
-            var download = new Download(info, this.Rules, cacheValues);
-            return download;
+            return new Download(info, this.Rules, cacheValues);
         }
 
         /// <summary>

@@ -77,18 +77,16 @@ namespace Pull.Classes
             // Snapshot of fresh keys, so later adds or removals never affect an enumerator already
             // handed out. Except compares key and timestamp, so an item re-added between the two
             // passes stays listed.
-            var items = this.items
+            return new ItemsOverTimeEnumerator<T>(this.items
                 .Except(OldItems())
                 .Select(e => e.Key)
-                .ToList();
-            return new ItemsOverTimeEnumerator<T>(items);
+                .ToList());
         }
 
         private IEnumerable<KeyValuePair<T, DateTime>> OldItems()
         {
-            var items = this.items
+            return this.items
                 .Where(e => DateTime.Now.Subtract(e.Value) > this.TimeRange);
-            return items;
         }
 
         IEnumerator IEnumerable.GetEnumerator()
