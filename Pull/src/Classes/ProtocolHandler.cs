@@ -8,11 +8,11 @@ namespace Pull.Classes {
         private ProtocolHandler() {
         }
 
-        public static void Unregister(string uri) {
+        public static void Unregister(string protocol) {
             // Keys whose default value names another handler are left untouched; a missing key is
             // deleted without error.
-            if(OurProtocolHandler(uri)) {
-                Registry.ClassesRoot.DeleteSubKeyTree(uri, false);
+            if(OurProtocolHandler(protocol)) {
+                Registry.ClassesRoot.DeleteSubKeyTree(protocol, false);
             }
         }
 
@@ -20,19 +20,19 @@ namespace Pull.Classes {
         /// Also true when the scheme key is absent, so a free scheme counts as ours and can be
         /// claimed.
         /// </summary>
-        private static bool OurProtocolHandler(string uri) {
-            using(RegistryKey key = Registry.ClassesRoot.OpenSubKey(uri)) {
+        private static bool OurProtocolHandler(string protocol) {
+            using(RegistryKey key = Registry.ClassesRoot.OpenSubKey(protocol)) {
                 return key == null ||
                     Resources.PullPodcastURIHandler.Equals(key.GetValue(string.Empty));
             }
         }
 
-        public static void Register(string executablePath, string uri) {
+        public static void Register(string executablePath, string protocol) {
             // Never overwrites a scheme registered to another handler.
-            if(!OurProtocolHandler(uri)) {
+            if(!OurProtocolHandler(protocol)) {
                 return;
             }
-            using(RegistryKey protocolKey = Registry.ClassesRoot.CreateSubKey(uri, RegistryKeyPermissionCheck.ReadWriteSubTree,
+            using(RegistryKey protocolKey = Registry.ClassesRoot.CreateSubKey(protocol, RegistryKeyPermissionCheck.ReadWriteSubTree,
                     RegistryOptions.None)) {
                 protocolKey.SetValue(string.Empty, Resources.PullPodcastURIHandler);
                 // An empty "URL Protocol" value is what marks the key as a URL scheme handler.
