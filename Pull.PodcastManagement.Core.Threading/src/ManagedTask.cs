@@ -26,18 +26,18 @@ namespace Pull.PodcastManagement.Core.Threading
 		/// <summary>
 		/// Invoked whenever this managed task completes its execution.
 		/// </summary>
-		internal event ManageTaskEventHandler OnComplete = default(ManageTaskEventHandler);
+		internal event ManageTaskEventHandler OnComplete;
 
 		/// <summary>
 		/// Invoked whenever this managed task is paused.
 		/// </summary>
-		internal event ManageTaskEventHandler OnPause = default(ManageTaskEventHandler);
+		internal event ManageTaskEventHandler OnPause;
 
 		/// <summary>
 		/// Invoked if the managed task is requested for cancellation
 		/// before it can start executing.
 		/// </summary>
-		public event ManageTaskEventHandler OnEarlyCancel = default(ManageTaskEventHandler);
+		public event ManageTaskEventHandler OnEarlyCancel;
 
 		/// <summary>
 		/// The <see cref="CancellationTokenSource"/> whose <see cref="CancellationToken"/>
@@ -212,7 +212,7 @@ namespace Pull.PodcastManagement.Core.Threading
 		/// Waits for the current managed task to complete.
 		/// </summary>
 		/// <param name="millisecondsTimeout"></param>
-		public void Wait(int millisecondsTimeout = -1)
+		public void Wait(int millisecondsTimeout = Timeout.Infinite)
 		{
 			// Blocks until Start or Cancel signals, or the timeout ends. The event stays set, so
 			// every later call and waiter is released too.
